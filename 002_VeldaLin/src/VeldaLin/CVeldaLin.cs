@@ -560,7 +560,7 @@ namespace VeldaLin
           {
             // Progress is reported only for Reading_ArchiveBytesRead events, and is sent
             // asynchronously.
-            m_delProgress.BeginInvoke(e.CurrentEntry.LocalFileName, e.CurrentEntry.FileName, null, null);
+            m_delProgress.BeginInvoke(e.ArchiveName, e.CurrentEntry.FileName, null, null);
           }
           break;
         case

@@ -79,3 +79,21 @@ namespace Microsoft.OfficeCommunicationsServer.Applications.Common.UnitTests
         Checkpoint = 0x08,
     }
 }
+
+namespace Microsoft.OfficeCommunicationsServer.Applications.Common.UnitTests
+{
+    /// <summary>
+    /// ETW trace controller of the QMI (Gobi) driver.
+    /// </summary>
+    public class QmiEtwTraceController : EtwTraceController
+    {
+        /// <summary>
+        /// Create the controller of the "Gobi Driver" session.
+        /// </summary>
+        /// <param name="logPath">Folder of the trace file</param>
+        public QmiEtwTraceController(string logPath)
+            : base("Gobi Driver", "5F02C6A4-4B1D-4C43-9E6B-2A7D3E61C0B8", logPath)
+        {
+        }
+    }
+}
