@@ -85,6 +85,7 @@ namespace VeldaLin
     protected int AddFiles(String strFolder, String strPattern, String strEntryFolder, bool bRecursive)
     {
       int nAdded = 0;
+      strFolder = strFolder.TrimEnd(Path.DirectorySeparatorChar);
       if (Directory.Exists(strFolder))
       {
         foreach (String strFile in Directory.GetFiles(strFolder, strPattern, bRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))

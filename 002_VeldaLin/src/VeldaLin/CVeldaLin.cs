@@ -65,8 +65,8 @@ namespace VeldaLin
     AutoResetEvent m_packageSaveEvent = null;
 
     /// <summary>
-    /// The start time defaults to midnight seven days ago. The constructor then subtracts any
-    /// stored offset from this value.
+    /// The start time defaults to midnight seven days ago. The constructor then takes any stored
+    /// offset from today instead.
     /// </summary>
     DateTime m_timeStart = DateTime.Today - new TimeSpan(7, 0, 0, 0);
     DateTime m_time0 = DateTime.MinValue;
@@ -105,7 +105,7 @@ namespace VeldaLin
       try
       {
         // try loading previously used "collection start time" from HKEY_CURRENT_USER\SOFTWARE\JalleTro Inc\Log Collection Engine
-        m_timeStart -= TimeSpan.Parse(GetRegValue(EngineKey, CollectionStartOffset, TimeSpan.Zero));
+        m_timeStart = DateTime.Today - TimeSpan.Parse(GetRegValue(EngineKey, CollectionStartOffset, DateTime.Today - m_timeStart));
         Console.WriteLine("Collected objects from {0}", m_timeStart.ToString());
       }
       catch (Exception e)
