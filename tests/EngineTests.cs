@@ -145,8 +145,8 @@ public class EngineTests : TestBase
       Thread.Sleep(1000);
       Assert.True(engine.CancelCollection());
       Thread.Sleep(6000);
-      Assert.False(bCompleted);
-      Assert.False(File.Exists(Path.Combine(Work, "cancelled.zip")));
+      Assert.False(bCompleted, "completed");
+      Assert.False(File.Exists(Path.Combine(Work, "cancelled.zip")), "saved");
     }
     finally
     {

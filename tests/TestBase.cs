@@ -37,6 +37,7 @@ public abstract class TestBase : IDisposable
   protected TestBase()
   {
     Release();
+    CleanRegistry();
     Directory.CreateDirectory(Work);
   }
 
@@ -152,12 +153,17 @@ public abstract class TestBase : IDisposable
     {
       Registry.LocalMachine.DeleteSubKeyTree(strKey, false);
     }
+    CleanRegistry();
+    Directory.Delete(Work, true);
+  }
+
+  static void CleanRegistry()
+  {
     foreach (String strKey in s_keys)
     {
       Registry.CurrentUser.DeleteSubKeyTree(strKey, false);
       Registry.LocalMachine.DeleteSubKeyTree(strKey, false);
     }
     Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\Watcher.exe", false);
-    Directory.Delete(Work, true);
   }
 }

@@ -622,7 +622,11 @@ namespace BranoLin
                             }
                         }
                         
-                        SystemMenu.FromForm(this).CheckMenuItem(m_RestoreLogID, m_bRestoreLoggingLevelOnExit);
+                        try
+                        {
+                            SystemMenu.FromForm(this).CheckMenuItem(m_RestoreLogID, m_bRestoreLoggingLevelOnExit);
+                        }
+                        catch (NoSystemMenuException) { }
                         break;
 
                     case m_HelpID:

@@ -269,7 +269,15 @@ namespace VeldaLin
       StringBuilder sb = new StringBuilder();
       foreach (Process process in Process.GetProcesses())
       {
-        sb.AppendFormat("{0}\t{1}\r\n", process.Id, process.ProcessName);
+        try
+        {
+          sb.AppendFormat("{0}\t{1}\r\n", process.Id, process.ProcessName);
+        }
+        catch (InvalidOperationException e)
+        {
+          // the process ended while the list was read
+          Console.WriteLine(e.Message);
+        }
       }
       return (AddText(sb.ToString(), "System", "processes.txt") > 0) ? 0x4000u : 0u;
     }
