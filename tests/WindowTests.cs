@@ -189,6 +189,7 @@ public class WindowTests : TestBase
   [Fact]
   public void G3_BrowsePicksThePackagePath()
   {
+    String strCwd = Environment.CurrentDirectory;
     Start();
     String strPackage = Path.Combine(Work, "browsed.zip");
     m_form.BeginInvoke((Action)(() => Get<Button>("buttonBrowse").PerformClick()));
@@ -201,6 +202,8 @@ public class WindowTests : TestBase
     }));
     WaitFor(() => On(() => Get<TextBox>("textBoxPackagePath").Text) == strPackage);
     Close();
+    // The Save dialog makes the chosen folder the current one, as Windows' does; this test's folder goes.
+    Environment.CurrentDirectory = strCwd;
   }
 
   [Fact]
