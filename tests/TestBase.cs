@@ -38,6 +38,10 @@ public abstract class TestBase : IDisposable
   {
     Release();
     CleanRegistry();
+    if (Directory.Exists(Work))
+    {
+      Directory.Delete(Work, true);
+    }
     Directory.CreateDirectory(Work);
   }
 

@@ -259,16 +259,29 @@ public class WindowTests : TestBase
     Close();
   }
 
-  /// <summary>Puts a msinfo32 on PATH that takes 10 seconds, so that a collection of the system category runs that long.</summary>
+  /// <summary>Puts a msinfo32 on PATH that takes 4 seconds, so that a collection of the system category runs that long.</summary>
   String SlowMsinfo32()
   {
     String strBin = Path.Combine(Work, "slowbin");
     String strScript = Sample(Path.Combine(strBin, "msinfo32"));
-    File.WriteAllText(strScript, "#!/bin/sh\nsleep 10\n");
+    File.WriteAllText(strScript, "#!/bin/sh\ntouch " + strScript + ".started\nsleep 4\ntouch " + strScript + ".ended\n");
     Process.Start("chmod", "+x " + strScript).WaitForExit();
     String strPath = Environment.GetEnvironmentVariable("PATH");
     Environment.SetEnvironmentVariable("PATH", strBin + ":" + strPath);
     return strPath;
+  }
+
+  void WaitForSlowMsinfo32()
+  {
+    WaitFor(() => File.Exists(Path.Combine(Work, "slowbin", "msinfo32.started")));
+  }
+
+  /// <summary>Lets the slow msinfo32 of a cancelled collection end: under Mono, a program that outlives
+  /// its aborted collection can take a file handle of the next test's with it.</summary>
+  void EndSlowMsinfo32(String strPath)
+  {
+    WaitFor(() => File.Exists(Path.Combine(Work, "slowbin", "msinfo32.ended")));
+    Environment.SetEnvironmentVariable("PATH", strPath);
   }
 
   [Fact]
@@ -280,6 +293,7 @@ public class WindowTests : TestBase
       String strPackage = Path.Combine(Work, "cancelled.zip");
       Start("-p", strPackage, "-f", "134217728");
       On(() => Get<Button>("buttonCollect").PerformClick());
+      WaitForSlowMsinfo32();
       Assert.True(On(() => Get<Button>("buttonCancel").Enabled));
       On(() => Get<Button>("buttonCancel").PerformClick());
 
@@ -291,7 +305,7 @@ public class WindowTests : TestBase
     }
     finally
     {
-      Environment.SetEnvironmentVariable("PATH", strPath);
+      EndSlowMsinfo32(strPath);
     }
   }
 
@@ -349,6 +363,7 @@ public class WindowTests : TestBase
     {
       Start("-p", Path.Combine(Work, "closed.zip"), "-f", "134217728");
       On(() => Get<Button>("buttonCollect").PerformClick());
+      WaitForSlowMsinfo32();
       m_form.BeginInvoke((Action)(() => m_form.Close()));
       Assert.Contains("A collection is running", Answer(DialogResult.No));
       Assert.False(m_ended.WaitOne(0));
@@ -360,7 +375,7 @@ public class WindowTests : TestBase
     }
     finally
     {
-      Environment.SetEnvironmentVariable("PATH", strPath);
+      EndSlowMsinfo32(strPath);
     }
     Assert.Equal("0", Registry.GetValue(AppKey, "RestoreLogLevel", null).ToString());
     Assert.NotNull(Registry.GetValue(AppKey, "X", null));
@@ -388,7 +403,7 @@ public class WindowTests : TestBase
     Process.Start("chmod", "+x " + strViewer).WaitForExit();
     Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", strViewer);
     SysCommand(259);
-    WaitFor(() => File.Exists(strViewer + ".out"));
+    WaitFor(() => File.Exists(strViewer + ".out") && new FileInfo(strViewer + ".out").Length > 0);
     Assert.Contains("JalleTro Diagnostics Utility Online Help.chm", File.ReadAllText(strViewer + ".out"));
     File.Delete(strViewer + ".out");
 
