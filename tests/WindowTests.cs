@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -175,9 +176,13 @@ public class WindowTests : TestBase
   [Fact]
   public void G2_SwitchesPresetTheWindowAndSilentCollectsAtOnce()
   {
+    Registry.CurrentUser.OpenSubKey(@"SOFTWARE\JalleTro Inc\Diagnostics Utility", true).DeleteValue("DriverLoggingWarned");
     String strPackage = Path.Combine(Work, "silent.zip");
     Start("-p", strPackage, "-f", "16384", "-d", "2026-12-01T00:00:00", "-s");
+    IVeldaLin engine = Get<IVeldaLin>("m_iEngine");
     Assert.Contains("silent.zip was created", Answer(DialogResult.No));
+    Assert.True(NoMessageBox(1000));
+    Assert.Same(engine, Get<IVeldaLin>("m_iEngine"));
 
     Assert.Equal(new[] { "System/processes.txt", "VeldaLin.log" }, Entries(strPackage));
     Assert.Equal(strPackage, On(() => Get<TextBox>("textBoxPackagePath").Text));
@@ -250,7 +255,22 @@ public class WindowTests : TestBase
     On(() => Get<TextBox>("textBoxPackagePath").Text = strPackage);
     m_form.BeginInvoke((Action)(() => Get<Button>("buttonCollect").PerformClick()));
     Assert.Contains("pkg.zip already exists", Answer(DialogResult.Yes));
-    Assert.Contains("pkg.zip was created", Answer(DialogResult.Yes));
+    // The Explorer stand-in that Yes starts writes to the program's standard output: that goes to a file.
+    String strOut = Path.Combine(Work, "stdout.txt");
+    int iStdout = dup(1);
+    int iFile = open(strOut, 0x241, 0x1a4); // O_WRONLY | O_CREAT | O_TRUNC, mode 0644
+    dup2(iFile, 1);
+    close(iFile);
+    try
+    {
+      Assert.Contains("pkg.zip was created", Answer(DialogResult.Yes));
+      WaitFor(() => File.ReadAllText(strOut).Contains("Explorer: " + Work + "\n> pkg.zip\n"));
+    }
+    finally
+    {
+      dup2(iStdout, 1);
+      close(iStdout);
+    }
 
     Assert.Contains("Watcher/w.log", Entries(strPackage));
     Assert.Equal(strPackage, Registry.GetValue(AppKey, "MRU", null));
@@ -258,6 +278,11 @@ public class WindowTests : TestBase
     Assert.Equal("Collection finished.", Status);
     Close();
   }
+
+  [DllImport("libc")] static extern int open(String strPath, int iFlags, int iMode);
+  [DllImport("libc")] static extern int dup(int iFd);
+  [DllImport("libc")] static extern int dup2(int iFd, int iFd2);
+  [DllImport("libc")] static extern int close(int iFd);
 
   /// <summary>Puts a msinfo32 on PATH that takes 4 seconds, so that a collection of the system category runs that long.</summary>
   String SlowMsinfo32()
@@ -335,9 +360,7 @@ public class WindowTests : TestBase
   {
     Start();
     NotifyIcon icon = Get<NotifyIcon>("notifyIcon");
-    // Mono loads the window again when it is made anew for the taskbar change; the first engine then
-    // stands alone, and keeps the logging change so that its finalizer leaves later tests alone.
-    IVeldaLin first = Get<IVeldaLin>("m_iEngine");
+    IVeldaLin engine = Get<IVeldaLin>("m_iEngine");
     // Mono under Xvfb never reports the minimized state, and its next Resize would restore the window
     // at once: the Resize handler's call for the minimized state is made, and read, in one step.
     Assert.True(On(() =>
@@ -350,8 +373,8 @@ public class WindowTests : TestBase
     On(() => typeof(NotifyIcon).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(icon, new object[] { EventArgs.Empty }));
     Resized();
     Assert.True(On(() => m_form.WindowState == FormWindowState.Normal && !icon.Visible && m_form.ShowInTaskbar));
+    Assert.Same(engine, Get<IVeldaLin>("m_iEngine"));
     Close();
-    first.KeepLoggingChange();
   }
 
   [Fact]

@@ -40,6 +40,7 @@ namespace BranoLin
         bool m_bRestoreLoggingLevelOnExit;
         bool m_bRestoreConfiguredOnStart = true;
         bool m_bRestoreWarned;
+        bool m_bLoaded;
 
         /// <summary>
         /// An empty strFile, a filter of UInt32.MaxValue and DateTimePicker.MinimumDateTime each
@@ -101,6 +102,14 @@ namespace BranoLin
 
         private void BranoLin_Load(Object sender, EventArgs e)
         {
+            // Load's work runs once for the form. Mono raises Load again when a ShowInTaskbar
+            // change makes the window anew; Windows does not.
+            if (m_bLoaded)
+            {
+                return;
+            }
+            m_bLoaded = true;
+
             try
             {
                 Int32 x = Convert.ToInt32(GetRegValue(AppKey, LocationXValueName, 200));
