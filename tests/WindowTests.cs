@@ -250,6 +250,10 @@ public class WindowTests : TestBase
     On(() => Get<TextBox>("textBoxPackagePath").Text = Path.Combine(Work, "missing", "pkg.zip"));
     On(() => Get<Button>("buttonCollect").PerformClick());
     Assert.Equal("The folder does not exist.", Status);
+    // The path is tidied; a network path keeps its leading double backslash.
+    On(() => Get<TextBox>("textBoxPackagePath").Text = @"\\host\\share \pkg.zip");
+    On(() => Get<Button>("buttonCollect").PerformClick());
+    Assert.Equal(@"\\host\share\pkg.zip", On(() => Get<TextBox>("textBoxPackagePath").Text));
 
     String strPackage = Sample(Path.Combine(Work, "pkg.zip"));
     On(() => Get<TextBox>("textBoxPackagePath").Text = strPackage);

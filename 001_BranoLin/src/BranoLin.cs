@@ -41,6 +41,7 @@ namespace BranoLin
         bool m_bRestoreConfiguredOnStart = true;
         bool m_bRestoreWarned;
         bool m_bLoaded;
+        ToolTip m_toolTip;
 
         /// <summary>
         /// An empty strFile, a filter of UInt32.MaxValue and DateTimePicker.MinimumDateTime each
@@ -347,16 +348,19 @@ namespace BranoLin
         }
 
         /// <summary>
-        /// strID is a resource ID. The text goes to the status bar and to a new tooltip shown for 2
-        /// seconds.
+        /// strID is a resource ID. The text goes to the status bar and to the window's tooltip, shown
+        /// for 2 seconds. The tooltip is made once and disposed with the window.
         /// </summary>
         private void ShowToolTip(Control control, string strID)
         {
             string strMsg = GetString(strID);
             toolStripStatusLabel.Text = strMsg;
-            ToolTip tip = new ToolTip();
-            tip.SetToolTip(control, strMsg);
-            tip.Show(strMsg, control, 2000);
+            if (null == m_toolTip)
+            {
+                m_toolTip = new ToolTip(components);
+            }
+            m_toolTip.SetToolTip(control, strMsg);
+            m_toolTip.Show(strMsg, control, 2000);
         }
 
         private void Collect()
@@ -520,8 +524,18 @@ namespace BranoLin
             fileDialog.Filter = GetString("IDS_FILE_DIALOG_FILTER");
             if (textBoxPackagePath.TextLength > 0)
             {
-                fileDialog.InitialDirectory = Path.GetDirectoryName(textBoxPackagePath.Text);
-                fileDialog.FileName = Path.GetFileName(textBoxPackagePath.Text);
+                // A path with invalid characters makes these throw; the dialog then opens with no folder
+                // or name.
+                try
+                {
+                    fileDialog.InitialDirectory = Path.GetDirectoryName(textBoxPackagePath.Text);
+                    fileDialog.FileName = Path.GetFileName(textBoxPackagePath.Text);
+                }
+                catch (Exception exc)
+                {
+                    Console.WriteLine(exc.Message);
+                    Console.WriteLine(exc.StackTrace);
+                }
             }
 
             if (DialogResult.OK == fileDialog.ShowDialog())
@@ -581,8 +595,10 @@ namespace BranoLin
                 switch (m.WParam.ToInt32())
                 {
                     case m_AboutID:
-                        BranoLinAbout aboutBox = new BranoLinAbout(ref m_ResourceManager);
-                        aboutBox.ShowDialog(this);
+                        using (BranoLinAbout aboutBox = new BranoLinAbout(ref m_ResourceManager))
+                        {
+                            aboutBox.ShowDialog(this);
+                        }
                         break;
 
                     case m_RunAsID:
@@ -777,6 +793,7 @@ namespace BranoLin
                         process.StartInfo.FileName = strResult;
                     }
                     process.Start();
+                    process.Dispose();
                 }
             }
             catch (Exception exc)
@@ -932,13 +949,14 @@ namespace BranoLin
 
         /// <summary>
         /// Doubled backslashes and spaces before a backslash are collapsed. "C:\\logs \out.zip"
-        /// becomes "C:\logs\out.zip".
+        /// becomes "C:\logs\out.zip". The leading double backslash of a network path stays.
         /// </summary>
         private string CleanupPath(string strPath)
         {
+            bool bNetwork = strPath.StartsWith(@"\\");
             strPath = ReplaceString(strPath, @"\\", @"\");
             strPath = ReplaceString(strPath, @" \", @"\");
-            return strPath;
+            return bNetwork ? @"\" + strPath : strPath;
         }
 
         /// <summary>
