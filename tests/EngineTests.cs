@@ -12,6 +12,7 @@ using Xunit;
 public class EngineTests : TestBase
 {
   static readonly String TBD = @"HKEY_CURRENT_USER\SOFTWARE\ToolBoxDebug";
+  static readonly String Wow6432 = @"HKEY_CURRENT_USER\SOFTWARE\Wow6432Node\ToolBoxDebug";
 
   [Fact]
   public void E1_CollectsEveryCategoryIntoOnePackage()
@@ -35,6 +36,8 @@ public class EngineTests : TestBase
       Assert.Contains(strEntry, entries);
     }
     Assert.Contains("Watcher/w.log", result.Progress);
+    // Saving the package reports its entries too.
+    Assert.Contains(strPackage, result.Sources);
     using (ZipFile zip = ZipFile.Read(strPackage))
     {
       String strReg = new StreamReader(zip["Config/WatcherConfig.reg"].OpenReader()).ReadToEnd();
@@ -49,8 +52,11 @@ public class EngineTests : TestBase
     UInt32[,] categories = { { 0x01000000u, 0x0000820Fu }, { 0x02000000u, 0x00040430u }, { 0x04000000u, 0x00080000u }, { 0x08000000u, 0x000379C0u } };
     for (int i = 0; i < categories.GetLength(0); i++)
     {
-      Result result = Collect(new CVeldaLin(), categories[i, 0], Path.Combine(Work, "cat" + i + ".zip"));
+      CVeldaLin engine = new CVeldaLin();
+      Result result = Collect(engine, categories[i, 0] | 0x40000000u, Path.Combine(Work, "cat" + i + ".zip"));
       Assert.Equal(categories[i, 1], result.Mask);
+      // The filter stays as it was set, with the local-only bit, for the next collection.
+      Assert.Equal(categories[i, 0] | 0x40000000u, engine.GetObjectsToCollect());
     }
   }
 
@@ -157,6 +163,7 @@ public class EngineTests : TestBase
   public void E5_MaximumLoggingIsRestoredAtExitUnlessKept()
   {
     Registry.SetValue(TBD, "Marker", 7, RegistryValueKind.DWord);
+    Registry.SetValue(Wow6432, "Marker", 8, RegistryValueKind.DWord);
 
     CVeldaLin engine = new CVeldaLin();
     Assert.Equal("1", Registry.GetValue(TBD + @"\TestKeyA", "TBCT_INFO", null).ToString());
@@ -166,6 +173,7 @@ public class EngineTests : TestBase
     Release();
 
     Assert.Equal(7, Registry.GetValue(TBD, "Marker", null));
+    Assert.Equal(8, Registry.GetValue(Wow6432, "Marker", null));
     Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\ToolBoxDebug\TestKeyA"));
     Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\ToolBoxDebug_"));
 

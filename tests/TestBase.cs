@@ -104,6 +104,7 @@ public abstract class TestBase : IDisposable
     public String Path;
     public UInt32 Mask;
     public List<String> Progress = new List<String>();
+    public List<String> Sources = new List<String>();
     public bool Completed;
   }
 
@@ -112,7 +113,7 @@ public abstract class TestBase : IDisposable
   {
     Result result = new Result();
     ManualResetEvent done = new ManualResetEvent(false);
-    engine.RegisterDelegateProgressCallback((s, d) => { lock (result) { result.Progress.Add(d); } });
+    engine.RegisterDelegateProgressCallback((s, d) => { lock (result) { result.Progress.Add(d); result.Sources.Add(s); } });
     engine.RegisterDelegateCompletionCallback((p, m) => { result.Path = p; result.Mask = m; result.Completed = true; done.Set(); });
     engine.SetObjectsToCollect(uiFilter);
     engine.SetStartTime(DateTime.Today.AddDays(-1));

@@ -382,6 +382,8 @@ namespace VeldaLin
       var brideLinLog = new CVeldaLinLog();
       ArrayList items = new ArrayList();
       UInt32 uiErrors = 0;
+      // The filter is expanded below for this collection alone; the one set is put back at the end.
+      UInt32 uiObjsSet = m_uiObjs;
 
       try
       {
@@ -529,6 +531,7 @@ namespace VeldaLin
         }
         items = null;
         brideLinLog = null;
+        m_uiObjs = uiObjsSet;
         // Traces restart whether collection succeeded or failed.
         StartEtwTrace();
       }
@@ -555,10 +558,10 @@ namespace VeldaLin
     {
       switch (e.EventType)
       {
-        case ZipProgressEventType.Reading_ArchiveBytesRead:
+        case ZipProgressEventType.Saving_BeforeWriteEntry:
           if (m_delProgress != null)
           {
-            // Progress is reported only for Reading_ArchiveBytesRead events, and is sent
+            // Progress is reported once for each entry that is written, and is sent
             // asynchronously.
             m_delProgress.BeginInvoke(e.ArchiveName, e.CurrentEntry.FileName, null, null);
           }

@@ -19,6 +19,7 @@ namespace VeldaLin
     private static string TBDKey { get { return @"SOFTWARE\ToolBoxDebug"; } }
     private static string TBDKeyWow6432 { get { return @"SOFTWARE\Wow6432Node\ToolBoxDebug"; } }
     private static string TBDBackupKey { get { return TBDKey + Underscore; } }
+    private static string TBDBackupKeyWow6432 { get { return TBDKeyWow6432 + Underscore; } }
     public static string CurrentUserTBDKey { get { return @"HKEY_CURRENT_USER\" + TBDKey; } }
     public static string CurrentUserTBDBackupKey { get { return CurrentUserTBDKey + Underscore; } }
     public static string LocalMachineTBDKey { get { return @"HKEY_LOCAL_MACHINE\" + TBDKey; } }
@@ -70,6 +71,8 @@ namespace VeldaLin
       // If the key exists now, the finalizer copies it back. If it does not, the finalizer only
       // deletes what this session creates.
       m_eBackupCode = (keyCUSwiDebug != null) ? BackupCode.eTBDNeedRestore : BackupCode.eTBDNeedDelete;
+      if (keyCUSwiDebug != null)
+        keyCUSwiDebug.Close();
       if (m_eBackupCode != BackupCode.eTBDNeedDelete)
       {
         try
@@ -96,6 +99,15 @@ namespace VeldaLin
           // toolboxdebug
           Microsoft.Win32.Registry.SetValue(FullTBDBackupKey(), ksTBDBackupSavedInKey, (int)m_eBackupCode);
 
+          // A 64-bit process also writes the Wow6432Node copy, so an existing one is backed up
+          // beside it, and the finalizer puts it back.
+          Microsoft.Win32.RegistryKey keyWow6432 = (IntPtr.Size == 8) ? GetRootKey().OpenSubKey(TBDKeyWow6432) : null;
+          if (keyWow6432 != null)
+          {
+            keyWow6432.Close();
+            CopyKey(GetRootKey(), TBDKeyWow6432, TBDBackupKeyWow6432);
+          }
+
           // add new key
           SetMaxLogging(bLogApiReadset);
         }
@@ -117,12 +129,20 @@ namespace VeldaLin
         {
           if (m_eBackupCode != BackupCode.eTBDNormal)
           {
-            GetRootKey().DeleteSubKeyTree(TBDKey);
+            // A tree that SetMaxLogging failed to write is missing, and nothing is deleted.
+            GetRootKey().DeleteSubKeyTree(TBDKey, false);
             // A 64-bit process also wrote the Wow6432Node copy in SetMaxLogging, so that copy is
-            // removed too.
+            // removed too, and put back from its backup where the constructor made one.
             if (IntPtr.Size == 8)
             {
-              GetRootKey().DeleteSubKeyTree(TBDKeyWow6432);
+              GetRootKey().DeleteSubKeyTree(TBDKeyWow6432, false);
+              Microsoft.Win32.RegistryKey keyWow6432Backup = GetRootKey().OpenSubKey(TBDBackupKeyWow6432);
+              if (keyWow6432Backup != null)
+              {
+                keyWow6432Backup.Close();
+                CopyKey(GetRootKey(), TBDBackupKeyWow6432, TBDKeyWow6432);
+                GetRootKey().DeleteSubKeyTree(TBDBackupKeyWow6432);
+              }
             }
           }
 
@@ -184,6 +204,7 @@ namespace VeldaLin
       {
         SetMaxLoggingKey(key, strSubKey, bLogApiReadset);
       }
+      key.Close();
     }
 
     private void SetMaxLoggingKey(Microsoft.Win32.RegistryKey parentKey, string strSubKey, bool bReadSet)
@@ -196,6 +217,7 @@ namespace VeldaLin
       key.SetValue("TBDCT_ALL_MEMORY", 1, Microsoft.Win32.RegistryValueKind.DWord);
       key.SetValue("TBCT_INFO", 1, Microsoft.Win32.RegistryValueKind.DWord);
       key.SetValue("TBCT_READ", bReadSet ? 1:0, Microsoft.Win32.RegistryValueKind.DWord);
+      key.Close();
 
     }
 
@@ -230,6 +252,8 @@ namespace VeldaLin
       // Callers only copy a key they know to exist. A null sourceKey would throw inside
       // RecurseCopyKey.
       RecurseCopyKey(sourceKey, destinationKey);
+      sourceKey.Close();
+      destinationKey.Close();
 
       return true;
     }
@@ -239,9 +263,10 @@ namespace VeldaLin
       //copy all the values
       foreach (string valueName in sourceKey.GetValueNames())
       {
-        object objValue = sourceKey.GetValue(valueName);
+        object objValue = sourceKey.GetValue(valueName, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
         Microsoft.Win32.RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
-        // The value kind is kept, so DWORD values stay DWORD and string values stay strings.
+        // The value kind is kept, so DWORD values stay DWORD and string values stay strings. An
+        // expandable string is copied as written, unexpanded.
         destinationKey.SetValue(valueName, objValue, valKind);
       }
 
@@ -253,6 +278,8 @@ namespace VeldaLin
         Microsoft.Win32.RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
         Microsoft.Win32.RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
         RecurseCopyKey(sourceSubKey, destSubKey);
+        sourceSubKey.Close();
+        destSubKey.Close();
       }
     }
   }
