@@ -188,7 +188,6 @@ public class EngineTests : TestBase
     Registry.SetValue(TBD + "_", "", 1);
     Registry.SetValue(TBD + "_", "Marker", 7, RegistryValueKind.DWord);
     Registry.SetValue(TBD, "Marker", 99, RegistryValueKind.DWord);
-    Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Wow6432Node\ToolBoxDebug");
 
     new CVeldaLin();
     Assert.Equal(7, Registry.GetValue(TBD + "_", "Marker", null));
