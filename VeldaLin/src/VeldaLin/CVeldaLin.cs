@@ -5,13 +5,6 @@ using System.Threading;
 using Ionic.Zip;
 using Microsoft.OfficeCommunicationsServer.Applications.Common.UnitTests;
 
-
-
-
-
-
-
-
 namespace VeldaLin
 {
   /// <summary>
@@ -25,7 +18,7 @@ namespace VeldaLin
   /// Delegate used by collection engine to report the end of collection.
   /// </summary>
   /// <param name="strPackagePath">Collected file</param>
-  /// <param name="uiCollected">ZipProgressEventType OR'ed for errors</param>
+  /// <param name="uiCollected">Collected objects OR'ed, 0 when the collection failed</param>
   public delegate void CallbackComplete(string strPackagePath, uint uiCollected);
 
 
@@ -137,11 +130,11 @@ namespace VeldaLin
       }
 
       // check if we are running in an elevated process
-      System.Security.Principal.WindowsPrincipal pricipal = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent());
+      System.Security.Principal.WindowsPrincipal principal = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent());
       // Elevation gates the AppCrashDump setup, the ETW controllers and the local-machine TBD
       // changes. Cleanup and the ETW helpers test the same flag, because the controllers are null
       // otherwise.
-      m_bAdmin = pricipal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+      m_bAdmin = principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
       
       if (m_bAdmin)
       {
@@ -365,7 +358,7 @@ namespace VeldaLin
     public void CleanLogFiles()
     {
       Console.WriteLine("Starting log file cleaning thread...");
-      // CleaningProcedure only raises completion, with a null path and 0 errors.
+      // CleaningProcedure only raises completion, with a null path and nothing collected.
       m_cleaningThread = new Thread(CleaningProcedure);
       m_cleaningThread.Priority = ThreadPriority.BelowNormal;
       m_cleaningThread.Start();
@@ -379,9 +372,9 @@ namespace VeldaLin
     /// </summary>
     void CollectionProcedure()
     {
-      var brideLinLog = new CVeldaLinLog();
+      var veldaLinLog = new CVeldaLinLog();
       ArrayList items = new ArrayList();
-      UInt32 uiErrors = 0;
+      UInt32 uiCollected = 0;
       // The filter is expanded below for this collection alone; the one set is put back at the end.
       UInt32 uiObjsSet = m_uiObjs;
 
@@ -487,9 +480,9 @@ namespace VeldaLin
         {
           try
           {
-            // Error codes are OR'ed together. An exception from one item is logged and does not
+            // The items' bits are OR'ed together. An exception from one item is logged and does not
             // stop the others.
-            uiErrors |= i.Collect();
+            uiCollected |= i.Collect();
           }
           catch (Exception e)
           {
@@ -502,7 +495,7 @@ namespace VeldaLin
         zip.SaveProgress += new EventHandler<SaveProgressEventArgs>(PackageSaveProgress);
         // The log is closed and the traces stopped before Save. The traces are restarted in the
         // finally block.
-        if (brideLinLog != null) brideLinLog.Close();
+        if (veldaLinLog != null) veldaLinLog.Close();
         StopEtwTrace();
         // The event is created before Save, because PackageSaveProgress signals it.
         m_packageSaveEvent = new AutoResetEvent(false);
@@ -515,12 +508,12 @@ namespace VeldaLin
         Console.WriteLine(e.Message);
         Console.WriteLine(e.StackTrace);
         // On any failure, the partial package is deleted. Completion then reports the engine log
-        // path with 0 errors.
+        // path with nothing collected.
         File.Delete(m_strPackageName);
         m_strPackageName = CVeldaLinLog.LogPath;
-        uiErrors = 0;
+        uiCollected = 0;
 
-        if (brideLinLog != null) brideLinLog.Close();
+        if (veldaLinLog != null) veldaLinLog.Close();
       }
       finally
       {
@@ -530,14 +523,14 @@ namespace VeldaLin
           i.Cleanup();
         }
         items = null;
-        brideLinLog = null;
+        veldaLinLog = null;
         m_uiObjs = uiObjsSet;
         // Traces restart whether collection succeeded or failed.
         StartEtwTrace();
       }
       Console.WriteLine("Collection has finished");
       if (m_delCompletion != null)
-        m_delCompletion.BeginInvoke(m_strPackageName, uiErrors, null, null);
+        m_delCompletion.BeginInvoke(m_strPackageName, uiCollected, null, null);
     }
 
     /// <summary>
@@ -634,9 +627,6 @@ namespace VeldaLin
         Console.WriteLine(e.StackTrace);
       }
     }
-
-
-
 
     /// <summary>
     /// Disable and stop all of the ETW traces that the driver uses.

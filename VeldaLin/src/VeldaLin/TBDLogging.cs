@@ -67,12 +67,12 @@ namespace VeldaLin
       }
 
       // backup and modify registry setting
-      Microsoft.Win32.RegistryKey keyCUSwiDebug = GetRootKey().OpenSubKey(TBDKey);
+      Microsoft.Win32.RegistryKey keyTBD = GetRootKey().OpenSubKey(TBDKey);
       // If the key exists now, the finalizer copies it back. If it does not, the finalizer only
       // deletes what this session creates.
-      m_eBackupCode = (keyCUSwiDebug != null) ? BackupCode.eTBDNeedRestore : BackupCode.eTBDNeedDelete;
-      if (keyCUSwiDebug != null)
-        keyCUSwiDebug.Close();
+      m_eBackupCode = (keyTBD != null) ? BackupCode.eTBDNeedRestore : BackupCode.eTBDNeedDelete;
+      if (keyTBD != null)
+        keyTBD.Close();
       if (m_eBackupCode != BackupCode.eTBDNeedDelete)
       {
         try
