@@ -224,7 +224,7 @@ namespace BranoLin
                     {
                         // Only a stored 1 counts as warned. Anything else, or a read error, shows
                         // the warning.
-                        bDriverLoggingWarned = ((1 == Convert.ToInt32(GetRegValue(AppKey, DriverLoggingWarned, 0))) ? true : false);
+                        bDriverLoggingWarned = (1 == Convert.ToInt32(GetRegValue(AppKey, DriverLoggingWarned, 0)));
                     }
                     catch(Exception)
                     {
@@ -838,7 +838,7 @@ namespace BranoLin
             {
                 // 1 << 24 = 0x01000000 is the bit for the first category; later categories shift
                 // left from here.
-                return (UInt32)(1 << 24);
+                return 1 << 24;
             }
         }
 
